@@ -178,7 +178,7 @@ namespace EDM.SPGenerator
             {
                 if (mdm.IsPrimaryKey)
                 {
-                    obj = "obj." + mdm.Name;
+                    obj += (obj != "" ? ", " : "") + "obj." + mdm.Name;
                 }
             }
             Console.WriteLine(String.Format(@"partial void Delete{2}({2} obj)

@@ -143,6 +143,7 @@ namespace QuateMex.SPGenerator.Tests
             Assert.Contains("obj.Key = this.zspCustomersInsert(obj.CustomerID, obj.Code, obj.Name, obj.IsActive);", output);
             Assert.Contains("partial void UpdateOrder(Order obj)", output);
             Assert.Contains("this.zspCustomerProfilesDelete(obj.CustomerCode);", output);
+            Assert.Contains("this.zspOrderLinesDelete(obj.OrderID, obj.LineNumber);", output);
             Assert.EndsWith("Scripts created successfully." + Environment.NewLine, output);
         }
 

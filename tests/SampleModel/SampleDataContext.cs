@@ -10,6 +10,7 @@ namespace SampleModel
         public Table<Order> Orders;
         public Table<CustomerProfile> CustomerProfiles;
         public Table<Customer> Customers;
+        public Table<OrderLine> OrderLines;
 
         public SampleDataContext(string connection) : base(connection) { }
     }
@@ -53,5 +54,16 @@ namespace SampleModel
         public string Notes;
         [Association(Name = "Customer_CustomerProfile", ThisKey = "CustomerCode", OtherKey = "Code", IsUnique = true, IsForeignKey = true)]
         public Customer Customer;
+    }
+
+    [Table(Name = "OrderLines")]
+    public class OrderLine
+    {
+        [Column(DbType = "Int NOT NULL", IsPrimaryKey = true)]
+        public int OrderID;
+        [Column(DbType = "Int NOT NULL", IsPrimaryKey = true)]
+        public int LineNumber;
+        [Column(DbType = "Int NOT NULL")]
+        public int Quantity;
     }
 }
