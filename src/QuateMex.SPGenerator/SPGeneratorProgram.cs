@@ -224,14 +224,14 @@ Options :
             string res = "";
             if (uniqueIndices.ContainsKey(t))
             {
-                foreach (var undex in uniqueIndices[t])
+                foreach (var index in uniqueIndices[t])
                 {
                     res +=
                         string.Format(
                             @"
 IF EXISTS (SELECT name FROM sysindexes WHERE name = 'ForeignUniqueIndex_{1}')
       DROP INDEX {0}.ForeignUniqueIndex_{1}",
-                            t.TableName, undex.Name);
+                            t.TableName, index.Name);
                 }
             }
             return res;

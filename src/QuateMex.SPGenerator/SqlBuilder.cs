@@ -248,21 +248,21 @@ namespace EDM.SPGenerator
             return tableName;
         }
 
-        public static bool ParTypeCasted(MetaDataMember sfd)
+        public static bool ParTypeCasted(MetaDataMember mdm)
         {
-            if (sfd.DbType.Contains("TinyInt") && sfd.Type.Equals(typeof(bool))) return true;
+            if (mdm.DbType.Contains("TinyInt") && mdm.Type.Equals(typeof(bool))) return true;
             return false;
         }
 
-        public static string ParType(MetaDataMember sfd)
+        public static string ParType(MetaDataMember mdm)
         {
-            return ParTypeCasted(sfd) ? "bit" : sfd.DbType.Split(' ')[0];
+            return ParTypeCasted(mdm) ? "bit" : mdm.DbType.Split(' ')[0];
         }
 
-        private static string ParTypeDB(MetaDataMember sfd)
+        private static string ParTypeDB(MetaDataMember mdm)
         {
-            string format = ParTypeCasted(sfd) ? "cast({0} as {1})" : "{0}";
-            return string.Format(format, "@" + sfd.MappedName, sfd.DbType.Split(' ')[0]);
+            string format = ParTypeCasted(mdm) ? "cast({0} as {1})" : "{0}";
+            return string.Format(format, "@" + mdm.MappedName, mdm.DbType.Split(' ')[0]);
         }
     }
 }
