@@ -222,18 +222,18 @@ namespace EDM.SPGenerator
             return sbColumns.ToString();
         }
 
-        public static string EncodeSproc(string tableName, string t)
+        public static string EncodeSproc(string tableName, string operation)
         { 
             string[] tables = tableName.Split(new[] { "." }, StringSplitOptions.None);
             
             if (tables.Length != 1)
-                return tables[0] + ".[zsp" + tables[1] + t + "]";
-            return "[zsp" + tableName + t + "]";
+                return tables[0] + ".[zsp" + tables[1] + operation + "]";
+            return "[zsp" + tableName + operation + "]";
         }
-        public static string CreateProcHeader(string tableName, string t)
+        public static string CreateProcHeader(string tableName, string operation)
         {
-            string name = "zsp" + EncodeTableInt(tableName) + t;
-            return "\r\nIF EXISTS (SELECT * FROM sysobjects WHERE type = 'P' AND name = '" + name + "')\r\n\tBEGIN\r\n\t\tDROP  Procedure  " + EncodeSproc(tableName, t) + "\r\n\tEND\r\nGO\r\n\r\n    CREATE Procedure " + EncodeSproc(tableName, t) + "\r\n(\r\n";
+            string name = "zsp" + EncodeTableInt(tableName) + operation;
+            return "\r\nIF EXISTS (SELECT * FROM sysobjects WHERE type = 'P' AND name = '" + name + "')\r\n\tBEGIN\r\n\t\tDROP  Procedure  " + EncodeSproc(tableName, operation) + "\r\n\tEND\r\nGO\r\n\r\n    CREATE Procedure " + EncodeSproc(tableName, operation) + "\r\n(\r\n";
         }
         public static string EncodeTable(string tableName)
         {
