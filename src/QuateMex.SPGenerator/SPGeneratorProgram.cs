@@ -120,8 +120,7 @@ Options :
                                         {
                                             uniqueIndices.Add(t, new List<MetaDataMember>());
                                         }
-                                        List<MetaDataMember> mm = uniqueIndices[t];
-                                        mm.Add(thisKeyColumn);
+                                        uniqueIndices[t].Add(thisKeyColumn);
                                     }
                                     MetaDataMember otherTableColumn = column.Association.OtherKey[0];
                                     int otherTableIndex = metaTableOrder.IndexOf(otherTableColumn.DeclaringType.Table);
